@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+
+namespace VectorSlate.App;
+
+public sealed partial class MainView : UserControl {
+}
