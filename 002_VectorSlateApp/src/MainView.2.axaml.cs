@@ -229,7 +229,7 @@ public sealed partial class MainView : UserControl
         var tb = new TextBox { Text = CoordInput.Fmt(value, decimals), HorizontalContentAlignment = HorizontalAlignment.Right };
         void Try()
         {
-            if (CoordInput.TryParse(tb.Text, out var v) && valid(v))
+            if (CoordInput.TryField(tb.Text, out var v) && valid(v))
             {
                 // An unchanged value (within 1e-9) is not applied, so it does not create an undo
                 // step.

@@ -62,7 +62,7 @@ public sealed partial class MainView : UserControl
 
     static Button BigAction(MaterialIconKind icon, string label, string tip, Action click)
     {
-        var b = Neo.Ui.UiKit.Tool(icon, tip, click, label, big: true);
+        var b = Neo.Ui.UiKit.Tool(icon, tip, click, label, vertical: true);
         b.MinWidth = 58;
         b.Padding = new Thickness(6, 4);
         return b;
@@ -107,7 +107,7 @@ public sealed partial class MainView : UserControl
         if (!vertical)
         {
             // The extra settings button appears only in the horizontal layout.
-            var more = SmallTool(MaterialIconKind.TuneVariant, "Objektfang-Arten und Polarwinkel", () => DrawingSettingsAsync());
+            var more = SmallTool(MaterialIconKind.TuneVariant, "Objektfang-Arten und Polarwinkel", () => SnapSettingsAsync());
             p.Children.Add(more);
         }
         return p;
@@ -151,7 +151,7 @@ public sealed partial class MainView : UserControl
             case "redo": _ed.Redo(); break;
             case "selectall": _ed.SelectAll(); break;
             case "export": _ = ExportAsync(); break;
-            case "settings": _ = DrawingSettingsAsync(); break;
+            case "settings": _ = DrawingSettingsAsync(false); break;
         }
     }
 

@@ -11,11 +11,11 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using Neo.Ui;
 using VectorSlate.App.Services;
-using VectorSlate.App.Services.Export;
 using VectorSlate.App.Tools;
 using VectorSlate.App.Views;
 using VectorSlate.Core.IO;
 using VectorSlate.Core.Model;
+using Drawing = VectorSlate.Core.Model.Drawing;
 
 namespace VectorSlate.App;
 
@@ -38,17 +38,17 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
         Row(MaterialIconKind.ContentSaveEditOutline, "Speichern unter …", "DXF (AutoCAD 2000) – lässt sich in NeoCAD als Skizze einfügen",
             () => _ = SaveAsync(true));
         commands.Children.Add(Spacer());
-        Row(MaterialIconKind.PrinterOutline, "Plotten / Exportieren", "PDF oder PNG mit Rahmen und Schriftfeld, SVG (Strg+P)", Export);
+        Row(MaterialIconKind.PrinterOutline, "Plotten / Exportieren", "PDF oder PNG mit Rahmen und Schriftfeld, SVG (Strg+P)", () => _ = ExportAsync());
         // Share is offered only on mobile, and Quit only on desktop.
         if (_mobile)
-            Row(MaterialIconKind.ShareVariantOutline, "Teilen …", "Als PDF oder DXF", Share);
-        Row(MaterialIconKind.RulerSquare, "Zeichnung und Bemaßungsstil", "Einheiten, Linientypfaktor, Texthöhe, Maße", Properties);
+            Row(MaterialIconKind.ShareVariantOutline, "Teilen …", "Als PDF oder DXF", () => _ = ShareAsync());
+        Row(MaterialIconKind.RulerSquare, "Zeichnung und Bemaßungsstil", "Einheiten, Linientypfaktor, Texthöhe, Maße", () => _ = DrawingSettingsAsync(false));
         commands.Children.Add(Spacer());
-        Row(MaterialIconKind.CogOutline, "Einstellungen", null, () => _ = SettingsDialog());
-        Row(MaterialIconKind.KeyboardOutline, "Befehle und Tastenkürzel", "Alle Befehle mit Kürzeln", Help);
+        Row(MaterialIconKind.CogOutline, "Einstellungen", null, () => _ = ShowSettingsAsync());
+        Row(MaterialIconKind.KeyboardOutline, "Befehle und Tastenkürzel", "Alle Befehle mit Kürzeln", () => _ = ShowCommandsAsync());
         Row(MaterialIconKind.Update, "Nach Updates suchen", "Version " + UpdateService.DisplayVersion,
-            () => _ = CheckForUpdatesAsync(true));
-        Row(MaterialIconKind.InformationOutline, "Über VectorSlate", null, () => _ = AboutAsync());
+            () => _ = CheckUpdatesAsync(true));
+        Row(MaterialIconKind.InformationOutline, "Über VectorSlate", null, () => _ = ShowAboutAsync());
         if (!_mobile)
             Row(MaterialIconKind.ExitToApp, "Beenden", null, () => _ = QuitAsync());
 

@@ -112,7 +112,7 @@ public sealed partial class MainView : UserControl
 
         int b = await Dialogs.ShowAsync("Plotten / Exportieren", new ScrollViewer { Content = panel, MaxHeight = 600 },
             _mobile ? new[] { "Speichern", "Teilen", "Abbrechen" } : new[] { "Speichern", "Abbrechen" },
-            defaultButton: 0, cancelButton: _mobile ? 2 : 1, kind: MaterialIconKind.Printer);
+            defaultIndex: 0, cancelIndex: _mobile ? 2 : 1, icon: MaterialIconKind.Printer);
         // Button indices differ by platform. "Speichern" is 0 on both, "Teilen" (1) exists only on
         // mobile, and cancel is 2 on mobile, 1 elsewhere. A negative result means the dialog was
         // dismissed without a button.
@@ -279,7 +279,7 @@ public sealed partial class MainView : UserControl
         panel.Children.Add(auto);
 
         int b = await Dialogs.ShowAsync("Einstellungen", panel, new[] { "Übernehmen", "Abbrechen" },
-            defaultButton: 0, cancelButton: 1, kind: MaterialIconKind.CogOutline);
+            defaultIndex: 0, cancelIndex: 1, icon: MaterialIconKind.CogOutline);
         // Any result other than "Übernehmen", including dismissal, discards all changes.
         if (b != 0) return;
         _settings.AuthorName = author.Text ?? "";

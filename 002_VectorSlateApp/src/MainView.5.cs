@@ -13,7 +13,6 @@ using VectorSlate.App.Tools;
 using VectorSlate.Core;
 using VectorSlate.Core.Model;
 using VectorSlate.Core.Ops;
-using VectorSlate.Core.Text;
 
 using Avalonia.Collections;
 using Avalonia.Controls.Documents;
@@ -96,7 +95,7 @@ public sealed partial class MainView : UserControl
         // The year comes from the local clock when the dialog opens.
         body.Children.Add(new TextBlock { Text = $"© {DateTime.Now.Year} GalvoVel", FontSize = 11, Classes = { "mute" } });
         // Index 1 is "Nach Updates suchen"; this path always runs as a manual check.
-        if (await Dialogs.ShowAsync("Über VectorSlate", body, new[] { "OK", "Nach Updates suchen" }, defaultButton: 0) == 1)
+        if (await Dialogs.ShowAsync("Über VectorSlate", body, new[] { "OK", "Nach Updates suchen" }, defaultIndex: 0) == 1)
             await CheckUpdatesAsync(manual: true);
     }
 
@@ -136,7 +135,7 @@ public sealed partial class MainView : UserControl
             FontSize = 12,
         });
         await Dialogs.ShowAsync("Befehle und Tastenkürzel", new ScrollViewer { Content = body, MaxHeight = 560 },
-            new[] { "OK" }, defaultButton: 0, icon: MaterialIconKind.QuestionMarkCircleOutline, prominentDefault: true, minWidth: 760);
+            new[] { "OK" }, defaultIndex: 0, icon: MaterialIconKind.QuestionMarkCircleOutline, prominentDefault: true, width: 760);
     }
 
     async Task CheckUpdatesAsync(bool manual)
@@ -191,7 +190,7 @@ public sealed partial class MainView : UserControl
             var label = new TextBlock { Text = "Lade herunter …", Classes = { "dim" } };
             var body = new StackPanel { Spacing = 4, Children = { label, bar } };
             var cts = new System.Threading.CancellationTokenSource();
-            var dialog = Dialogs.ShowAsync("Update", body, new[] { "Abbrechen" }, defaultButton: -1, minWidth: 520);
+            var dialog = Dialogs.ShowAsync("Update", body, new[] { "Abbrechen" }, defaultIndex: -1, width: 520);
             // Any close of the progress dialog cancels the download, whether through the Abbrechen
             // button or CancelTop. The continuation runs on the UI context. After a successful
             // download the cancel arrives only once the download has already returned.
@@ -279,7 +278,7 @@ public sealed partial class MainView : UserControl
         // and empty otherwise.
         var custom = new TextBox { Watermark = "Farbindex 1–255 oder #RRGGBB", Text = current.Kind == 1 ? current.Index.ToString() : current.Kind == 2 ? $"#{current.Rgb:X6}" : "" };
         var body = new StackPanel { Spacing = 10, Children = { grid, custom } };
-        var answer = await Dialogs.ShowAsync("Farbe", body, new[] { "Übernehmen", "Abbrechen" }, defaultButton: 0, cancelButton: 1, icon: MaterialIconKind.PaletteOutline, minWidth: 520);
+        var answer = await Dialogs.ShowAsync("Farbe", body, new[] { "Übernehmen", "Abbrechen" }, defaultIndex: 0, cancelIndex: 1, icon: MaterialIconKind.PaletteOutline, width: 520);
         // A clicked swatch takes precedence over whatever is typed in the text box.
         if (chosen is not null) return chosen;
         if (answer != 0) return null;

@@ -6,13 +6,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
 using Neo.Ui;
-using Neo.Ui.Controls;
 using VectorSlate.Core;
 using VectorSlate.Core.Geometry;
 using VectorSlate.Core.IO;
 using VectorSlate.Core.Model;
 using VectorSlate.App.Tools;
-using VectorSlate.App.Views.Controls;
+using Ops = VectorSlate.Core.Ops;
 
 namespace VectorSlate.App;
 
@@ -32,13 +31,13 @@ public sealed partial class MainView : UserControl
                 {
                     // The new end point is computed before Mutate, from the current angle, so the
                     // start point and direction stay fixed and only the distance changes.
-                    var far = ln.A + Geo.Polar(ln.Angle, v);
+                    var far = ln.A + V2.Polar(ln.Angle, v);
                     Mutate("Länge", one, _ => ln.B = far);
                 }), "∠", NumberField(Geo.Deg(Geo.Norm(ln.Angle)), _ => true, v =>
                 {
                     // The new end point is computed from the current start point and length, so
                     // only the direction changes.
-                    var far = ln.A + Geo.Polar(Geo.Rad(v), ln.Length);
+                    var far = ln.A + V2.Polar(Geo.Rad(v), ln.Length);
                     Mutate("Winkel", one, _ => ln.B = far);
                 }, 3)));
                 host.Children.Add(Info("ΔX / ΔY",
@@ -161,7 +160,7 @@ public sealed partial class MainView : UserControl
         StackPanel panel = new() { Spacing = 8 };
         BuildProperties(panel);
         await Dialogs.ShowAsync("Eigenschaften", new ScrollViewer { Content = panel, MaxHeight = 520 },
-            ["Fertig"], maxWidth: 520, icon: MaterialIconKind.TuneVariant);
+            ["Fertig"], width: 520, icon: MaterialIconKind.TuneVariant);
     }
 
     // ------------------------------------------------------------ layers
@@ -248,7 +247,7 @@ public sealed partial class MainView : UserControl
         ToolTip.SetTip(color, "Layerfarbe");
         color.Click += async (_, _) =>
         {
-            var c = await PickColorAsync(l.Color);
+            var c = await PickColorAsync(l.Color, false);
             // A null result means no colour was picked, so nothing is recorded.
             if (c != null) LayerChange("Layerfarbe", () => l.Color = (CadColor)c);
         };

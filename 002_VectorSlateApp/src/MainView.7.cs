@@ -103,25 +103,25 @@ namespace VectorSlate.App
                 foreach (var l in Doc.Layers)
                 {
                     var cur = l.Name == Doc.CurrentLayer;
-                    var admin = new Button { CornerRadius = new CornerRadius(Radii.Sm), Padding = new Thickness(2),
+                    var admin = new Button { CornerRadius = new CornerRadius(4), Padding = new Thickness(2),
                         Background = Brushes.Transparent, BorderThickness = new Thickness(0),
                         Command = new RelayCommand(async () => { await EditLayerAsync(l); }) };
-                    admin.Content = new TextBlock { Foreground = ThemeColor("MutedForeground"),
-                        Text = $"{(_settings.Language == "de" ? GermanUi.LineTypeName(l.LineType) : UiKit.LineTypeName(l.LineType))}  ·  {UiKit.WeightLabel(l.LineWeight)}" };
+                    admin.Content = new TextBlock { Foreground = Palette.Brush("TextMute"),
+                        Text = $"{LineTypes.Title(l.LineType)}  ·  {WeightText(l.LineWeight)}" };
                     var row = new DockPanel { Margin = new Thickness(4, 2) };
                     var pick = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(6, 4),
-                        CornerRadius = new CornerRadius(Radii.Sm), BorderThickness = new Thickness(0),
-                        Background = cur ? ThemeBrush("Muted") : Brushes.Transparent,
-                        Command = new RelayCommand(() => { _ed.SetCurrentLayer(l.Name); Rebuild(); }) };
+                        CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(0),
+                        Background = cur ? Palette.Brush("Bg2") : Brushes.Transparent,
+                        Command = new RelayCommand(() => { SetCurrentLayer(l.Name); Rebuild(); }) };
                     var inner = new DockPanel();
                     var sw = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(3), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                        Margin = new Thickness(0, 0, 8, 0), Background = new SolidColorBrush(UiKit.Swatch(l.DefaultColor, Doc.BackgroundColor), 1), BorderThickness = new Thickness(1), BorderBrush = ThemeBrush("Border") };
+                        Margin = new Thickness(0, 0, 8, 0), Background = new SolidColorBrush(ShowColor(l.Color), 1), BorderThickness = new Thickness(1), BorderBrush = Palette.Brush("Line") };
                     DockPanel.SetDock(sw, Dock.Left); inner.Children.Add(sw);
                     inner.Children.Add(new TextBlock { Text = l.Name, FontWeight = FontWeight.SemiBold, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
                     inner.Children.Add(admin);
                     pick.Content = inner;
-                    var vis = ToggleIcon(l.On ? MaterialIconKind.Eye : MaterialIconKind.EyeOff, l.On, "Sichtbar (EIN/AUS/FREEZE)",
-                        () => { l.On = !l.On; _ed.Commit("Layer-Sichtbarkeit", () => { }); Rebuild(); });
+                    var vis = SmallTool(l.Visible ? MaterialIconKind.Eye : MaterialIconKind.EyeOff, "Sichtbar (EIN/AUS/FREEZE)",
+                        () => { l.Visible = !l.Visible; _ed.Commit("Layer-Sichtbarkeit", () => { }); Rebuild(); });
                     DockPanel.SetDock(vis, Dock.Right);
                     row.Children.Add(vis); row.Children.Add(pick);
                     list.Children.Add(row);
@@ -136,15 +136,15 @@ namespace VectorSlate.App
             {
                 // The suggested name counts existing layers, e.g. 3 layers give "LAYER4". It may
                 // already exist, in which case nothing is created.
-                var (val, n) = await Dialogs.InputAsync("Neuer Layer", "Layername", "LAYER" + (Doc.Layers.Count + 1));
+                var val = await Dialogs.InputAsync("Neuer Layer", "Layername", "LAYER" + (Doc.Layers.Count + 1));
                 // A negative button index ends without creating a layer.
-                if (n < 0) return;
+                if (val == null) return;
                 string name = val.Trim();
                 // An empty or already existing name ends without creating a layer and without any
                 // message.
                 if (name.Length == 0 || Doc.FindLayer(name) != null) return;
                 // New layers start continuous, in ACI colour 7 and plotted.
-                _ed.Commit("Layer anlegen", () => Doc.Layers.Add(new Layer { Name = name, LineType = "CONTINUOUS", DefaultColor = CadColor.Aci(7), Plot = true }));
+                _ed.Commit("Layer anlegen", () => Doc.Layers.Add(new Layer { Name = name, LineType = "Continuous", Color = CadColor.Aci(7), Plot = true }));
                 Rebuild();
             });
             add.Margin = new Thickness(0, 8, 0, 0);
@@ -168,10 +168,10 @@ namespace VectorSlate.App
             var boxes = new List<(CheckBox box, SnapModes m)>();
             // Snap modes are stored as an int bit set; each checkbox maps to one flag.
             var cur = (SnapModes)_settings.SnapModes;
-            foreach (var (m, label) in new[] { (SnapModes.End, "Endpunkt"), (SnapModes.Mid, "Mittelpunkt"),
+            foreach (var (m, label) in new[] { (SnapModes.Endpoint, "Endpunkt"), (SnapModes.Midpoint, "Mittelpunkt"),
                     (SnapModes.Center, "Zentrum"), (SnapModes.Quadrant, "Quadrant"), (SnapModes.Intersection, "Schnittpunkt"),
                     (SnapModes.Perpendicular, "Lot"), (SnapModes.Tangent, "Tangente"), (SnapModes.Nearest, "Nächster"),
-                    (SnapModes.Point, "Punkt"), (SnapModes.Insertion, "Einfügepunkt (Text)") })
+                    (SnapModes.Node, "Punkt"), (SnapModes.Insertion, "Einfügepunkt (Text)") })
             {
                 var cb = new CheckBox { Content = label, IsChecked = (cur & m) != 0 };
                 boxes.Add((cb, m));
@@ -218,7 +218,7 @@ namespace VectorSlate.App
             var body = new StackPanel { Spacing = 6 };
             body.Children.Add(Caption("EINHEITEN"));
             // Index-aligned with the labels in unitBox; an unlisted Doc.Units shows as Millimeter.
-            var units = new[] { DrawUnits.Millimeter, DrawUnits.Centimeter, DrawUnits.Meter, DrawUnits.Inch, DrawUnits.Foot, DrawUnits.Unitless };
+            var units = new[] { DrawUnits.Millimeters, DrawUnits.Centimeters, DrawUnits.Meters, DrawUnits.Inches, DrawUnits.Feet, DrawUnits.Unitless };
             var unitBox = new ComboBox { ItemsSource = new[] { "Millimeter", "Zentimeter", "Meter", "Zoll", "Fuß", "ohne Einheit" },
                 SelectedIndex = Math.Max(0, Array.IndexOf(units, Doc.Units)), HorizontalAlignment = HorizontalAlignment.Stretch };
             body.Children.Add(unitBox);

@@ -13,7 +13,7 @@ using Neo.Ui;
 using VectorSlate.App.Services;
 using VectorSlate.App.Tools;
 using VectorSlate.Core.Geometry;
-using VectorSlate.Core.Io;
+using VectorSlate.Core.IO;
 using VectorSlate.Core.Model;
 using VectorSlate.Core.Ops;
 
@@ -25,7 +25,7 @@ public sealed partial class MainView : UserControl
 
     private sealed partial class ToolUi : IToolUi
     {
-        public async Task<(string Text, double Height, double RotationDeg, TextAlign Align)?> EditTextAsync(
+        public async Task<(string text, double height, double rotDeg, TextAlign align)?> EditTextAsync(
             string title, string text, double height, double rotationDeg, TextAlign align)
         {
             var panel = new StackPanel { Spacing = 8 };
@@ -81,7 +81,7 @@ public sealed partial class MainView : UserControl
             return ((tb.Text ?? "").Replace("\r\n", "\n"), hh, rr, (TextAlign)Math.Max(0, alignBox.SelectedIndex));
         }
 
-        public async Task<(string Name, double Scale, double Angle)?> ChooseHatchAsync(
+        public async Task<(string pattern, double scale, double angle)?> ChooseHatchAsync(
             string pattern, double scale, double angle)
         {
             var pats = HatchPatterns.All.ToList();

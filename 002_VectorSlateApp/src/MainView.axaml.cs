@@ -284,11 +284,11 @@ public sealed partial class MainView : UserControl
             chip.Click += (_, _) => set(chip.IsChecked == true);
             aids.Children.Add(chip);
         }
-        AddAid("Objektfang", () => Canvas.ObjectSnap, v => Canvas.ObjectSnap = v);
-        AddAid("Ortho", () => Canvas.Ortho, v => Canvas.Ortho = v);
-        AddAid("Polar", () => Canvas.Polar, v => Canvas.Polar = v);
-        AddAid("Raster", () => Canvas.GridVisible, v => Canvas.GridVisible = v);
-        AddAid("Fang", () => Canvas.SnapGrid, v => Canvas.SnapGrid = v);
+        AddAid("Objektfang", () => Canvas.OsnapOn, v => Canvas.OsnapOn = v);
+        AddAid("Ortho", () => Canvas.OrthoOn, v => Canvas.OrthoOn = v);
+        AddAid("Polar", () => Canvas.PolarOn, v => Canvas.PolarOn = v);
+        AddAid("Raster", () => Canvas.GridOn, v => Canvas.GridOn = v);
+        AddAid("Fang", () => Canvas.SnapOn, v => Canvas.SnapOn = v);
         AddAid("Rahmen", () => Canvas.TouchWindowSelect, v => Canvas.TouchWindowSelect = v);
 
         // The label holds the layer name at build time. It changes only when the bar is rebuilt.

@@ -13,7 +13,7 @@ using VectorSlate.App.Services;
 using VectorSlate.App.Tools;
 using VectorSlate.App.Views;
 using VectorSlate.Core.Geometry;
-using VectorSlate.Core.Io;
+using VectorSlate.Core.IO;
 using VectorSlate.Core.Model;
 
 namespace VectorSlate.App;
@@ -39,7 +39,7 @@ public sealed partial class MainView : UserControl
         // by itself.
         file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.Draw, "Neu (Strg+N)", () => _ = NewAsync()));
         file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.FolderOpenOutline, "Öffnen (Strg+O)", () => _ = OpenAsync()));
-        file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.ContentSaveOutline, "Speichern (Strg+S)", () => _ = SaveAsync()));
+        file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.ContentSaveOutline, "Speichern (Strg+S)", () => _ = SaveAsync(false)));
         file.Children.Add(Neo.Ui.UiKit.VSep());
         file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.UndoVariant, "Rückgängig (Strg+Z)", _ed.Undo));
         file.Children.Add(Neo.Ui.UiKit.Tool(MaterialIconKind.RedoVariant, "Wiederherstellen (Strg+Y)", _ed.Redo));

@@ -10,7 +10,7 @@ public abstract record Prim
     public abstract V2 End { get; }
     public abstract double Length { get; }
     public abstract V2 PointAt(double t);
-    public abstract (V2, double) Closest(V2 p);
+    public abstract (V2 Pt, double T) Closest(V2 p);
     public abstract Box Bounds();
     public abstract Prim Reversed();
     /// <summary>Sub-primitive between parameters t0 and t1 (ascending side of point order).</summary>
@@ -25,7 +25,7 @@ public sealed record SegP(V2 A, V2 B) : Prim
     public override V2 End => B;
     public override double Length => A.DistanceTo(B);
     public override V2 PointAt(double t) => V2.Lerp(A, B, t);
-    public override (V2, double) Closest(V2 p)
+    public override (V2 Pt, double T) Closest(V2 p)
     {
         var d = B - A;
         double len2 = d.LengthSq;
@@ -46,14 +46,14 @@ public sealed record ArcP(V2 C, double R, double A0, double Sweep) : Prim
     /// <summary>
     /// A 1e-12 shortfall is tolerated so that a rounded 2π still counts as full.
     /// </summary>
-    public bool IsFull => Math.Abs(Sweep) >= Geo.Tau - 1e-12;
+    public bool IsFull => Math.Abs(Sweep) >= Geo.TwoPi - 1e-12;
     public double A1 => A0 + Sweep;
     public override V2 Start => C + V2.Polar(A0, R);
     public override V2 End => C + V2.Polar(A0 + Sweep, R);
     public override double Length => Math.Abs(Sweep) * R;
     public override V2 PointAt(double t) => C + V2.Polar(A0 + Sweep * t, R);
 
-    public override (V2, double) Closest(V2 p)
+    public override (V2 Pt, double T) Closest(V2 p)
     {
         var rel = p - C;
         // The centre has no direction, so it is treated as lying at A0.
@@ -73,7 +73,7 @@ public sealed record ArcP(V2 C, double R, double A0, double Sweep) : Prim
         for (int q = 0; q < 4; q++)
         {
             double ang = q * Math.PI / 2;
-            if (Geo.OnArc(ang, A0, Sweep, out _, tol: 0))   // nominal extremes, not tolerant
+            if (Geo.OnArc(ang, A0, Sweep, out _, tolAngle: 0))   // nominal extremes, not tolerant
                 box = box.Add(C + V2.Polar(ang, R));
         }
         return box;

@@ -75,6 +75,12 @@ public abstract class Entity
     }
 }
 
+/// <summary>Lets callers write <c>e.WithStyleOf(src)</c>: T is inferred from the receiver.</summary>
+public static class EntityStyleExtensions
+{
+    public static T WithStyleOf<T>(this T e, Entity src) where T : Entity => e.WithStyleOf<T>(src);
+}
+
 // ---------------------------------------------------------------------------
 //  Linie
 // ---------------------------------------------------------------------------

@@ -106,7 +106,7 @@ public static class Modify
              //an arc extends along its own circle; the smallest positive turn that reaches a
              //boundary wins, and the sweep may not exceed a full circle
              bool atEnd = pick.DistanceTo ( a.EndPoint ) < pick.DistanceTo ( a.StartPoint );
-             ArcP circle = new ArcP ( a.C, a.R, 0, Geo.Tau );
+             ArcP circle = new ArcP ( a.C, a.R, 0, Geo.TwoPi );
              double best = double.PositiveInfinity, ba = 0;
              foreach ( Prim p in prims )
                foreach ( V2 x in PrimMath.Intersect ( circle, p, 1e-7 ) )
@@ -116,7 +116,7 @@ public static class Modify
                    // The bound keeps the new sweep below a full circle, and delta > 1e-7 skips the
                    // current endpoint.
                    double delta = atEnd ? Geo.CcwDelta ( a.End, ang ) : Geo.CcwDelta ( ang, a.Start );
-                   if ( delta > 1e-7 && delta < best && delta < Geo.Tau - a.Sweep )
+                   if ( delta > 1e-7 && delta < best && delta < Geo.TwoPi - a.Sweep )
                      {
                        best = delta;
                        ba = ang;
@@ -361,7 +361,7 @@ public static class Modify
    /// <summary>
    /// FILLET between two lines; radius 0 => sharp corner (both lines meet at the intersection).
    /// </summary>
-   public static (LineEnt, LineEnt, ArcEnt)? Fillet ( LineEnt l1, V2 pick1, LineEnt l2, V2 pick2, double r, out string error )
+   public static (LineEnt l1, LineEnt l2, ArcEnt arc)? Fillet ( LineEnt l1, V2 pick1, LineEnt l2, V2 pick2, double r, out string error )
    {
      error = null;
      if ( !Corner ( l1, pick1, l2, pick2, out V2 x, out V2 u1, out V2 u2, out V2 far1, out V2 far2 ) )
@@ -418,7 +418,7 @@ public static class Modify
    /// CHAMFER (Fase) between two lines. Equal distances give the classic corner cut;
    /// both zero degenerates to a sharp corner.
    /// </summary>
-   public static (LineEnt, LineEnt, LineEnt)? Chamfer ( LineEnt l1, V2 pick1, LineEnt l2, V2 pick2, double d1, double d2, out string error )
+   public static (LineEnt l1, LineEnt l2, LineEnt cut)? Chamfer ( LineEnt l1, V2 pick1, LineEnt l2, V2 pick2, double d1, double d2, out string error )
    {
      error = null;
      if ( !Corner ( l1, pick1, l2, pick2, out V2 x, out V2 u1, out V2 u2, out V2 far1, out V2 far2 ) )
@@ -585,7 +585,7 @@ public static class Modify
 
          case EllipseEnt el: //sampled into a polyline
            // Sampled at Tau/72, i.e. every 5°.
-           PolyEnt pl = new PolyEnt ( PrimMath.Flatten ( el.Prims (), Geo.Tau / 72 ).ToList (), el.IsFull ).WithStyleOf ( el );
+           PolyEnt pl = new PolyEnt ( PrimMath.Flatten ( el.Prims (), Geo.TwoPi / 72 ).ToList (), el.IsFull ).WithStyleOf ( el );
            if ( el.IsFull && pl.Pts.Count > 1 && pl.Pts [0].Near ( pl.Pts [pl.Pts.Count - 1] ) )
              {
                // The duplicate closing point goes together with its bulge, so Pts and Bulges stay

@@ -113,7 +113,7 @@ public static class SnapEngine
                     {
                         var f = PrimMath.ProjectOnLine(fr, sg.A, sg.B);
                         // The foot on the infinite line counts only if it lies within the segment.
-                        if (sg.Closest(f).P.Near(f, 1e-7)) Cons(f, SnapKind.Perpendicular);
+                        if (sg.Closest(f).Pt.Near(f, 1e-7)) Cons(f, SnapKind.Perpendicular);
                     }
                     else if ((modes & SnapModes.Perpendicular) != 0 && p is ArcP ag && fr.DistanceTo(ag.C) > 1e-9)
                     {
@@ -154,7 +154,7 @@ public static class SnapEngine
             {
                 if (e is TextEnt or DimEnt or HatchEnt) continue;
                 // Nearest has the lowest priority and is reached only when nothing else matched.
-                foreach (var p in e.Prims()) Cons(p.Closest(cursor).P, SnapKind.Nearest);
+                foreach (var p in e.Prims()) Cons(p.Closest(cursor).Pt, SnapKind.Nearest);
             }
         return best;
     }

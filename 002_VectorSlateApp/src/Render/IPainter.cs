@@ -11,7 +11,7 @@ public interface IPainter
     /// <summary>
     /// Colours are packed ARGB with alpha in the top byte; paths stay open unless closed is set.
     /// </summary>
-    void Stroke(IReadOnlyList<Prim> path, uint argb, double width, double[] dash, bool closed = false);
+    void Stroke(IReadOnlyList<Prim> path, uint argb, double width, double[]? dash = null, bool closed = false);
     void Fill(IReadOnlyList<IReadOnlyList<Prim>> loops, uint argb);
     void FillPolygon(IReadOnlyList<V2> pts, uint argb);
     void Text(string text, V2 anchor, double emSize, double angle, TextAlign align, uint argb);

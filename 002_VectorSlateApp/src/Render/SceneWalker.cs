@@ -52,7 +52,7 @@ public static class SceneWalker
         var c = d.ColorOf(e);
         if (o.Paper) return 0xFF000000u | (uint)PaperReadable(c.ForPaper());
         // Paper mode has already returned, so ACI 7 maps to ForeColor only on screen.
-        if (c.Kind == ColorKind.ByIndex && c.Index == 7) return o.ForeColor; // ACI7 == white/black, like ACAD
+        if (c.Kind == 1 && c.Index == 7) return o.ForeColor; // ACI7 == white/black, like ACAD
         return 0xFF000000u | (uint)c.ToRgb();
     }
 
@@ -213,11 +213,11 @@ public static class SceneWalker
         var w = 2.0;
         switch (kind)
         {
-            case SnapKind.End: p.Stroke(Poly(P(-r,-r), P(r,-r), P(r,r), P(-r,r)), col, w, null, true); break;
-            case SnapKind.Mid: p.Stroke(Poly(P(0,-r*1.1), P(r,r*0.8), P(-r,r*0.8)), col, w, null, true); break;
+            case SnapKind.Endpoint: p.Stroke(Poly(P(-r,-r), P(r,-r), P(r,r), P(-r,r)), col, w, null, true); break;
+            case SnapKind.Midpoint: p.Stroke(Poly(P(0,-r*1.1), P(r,r*0.8), P(-r,r*0.8)), col, w, null, true); break;
             case SnapKind.Center: p.Stroke(new Prim[] { new ArcP(c, r, 0, Math.PI * 2) }, col, w, null, true); break;
             case SnapKind.Node: p.Stroke(Poly(P(0,-r), P(r,0), P(0,r), P(-r,0)), col, w, null, true); break;
-            case SnapKind.Quad: p.Stroke(new Prim[] { new SegP(P(-r,-r), P(r,r)), new SegP(P(-r,r), P(r,-r)) }, col, w); break;
+            case SnapKind.Quadrant: p.Stroke(new Prim[] { new SegP(P(-r,-r), P(r,r)), new SegP(P(-r,r), P(r,-r)) }, col, w); break;
             case SnapKind.Intersection:
                 p.Stroke(new Prim[] { new SegP(P(-r,-r), P(-r,r)), new SegP(P(-r,r), P(r,r)),
                     new SegP(P(-r,0), P(0,0)), new SegP(P(0,0), P(0,r)) }, col, w);

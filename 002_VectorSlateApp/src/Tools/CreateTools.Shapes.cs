@@ -40,7 +40,7 @@ public sealed class CircleTool : Tool {
             // prompt stays open.
             case Mode.CenterRadius:
                 if(_pts.Count==1) { Base=p; Ask(_diameter?"Durchmesser angeben":"Radius angeben",InputKind.Point,_diameter?"Radius":"Durchmesser"); }
-                else { double rr=p.DistanceTo(_pts[0])/(_diameter?2:1); if(rr>Geo.EPS) Make(new CircleEnt(_pts[0],rr)); else _pts.RemoveAt(1); }
+                else { double rr=p.DistanceTo(_pts[0])/(_diameter?2:1); if(rr>Geo.Eps) Make(new CircleEnt(_pts[0],rr)); else _pts.RemoveAt(1); }
                 break;
             // The two points are the ends of a diameter. (0,0) and (4,0) give centre (2,0) and
             // radius 2. A point on the first one is dropped.
@@ -58,7 +58,7 @@ public sealed class CircleTool : Tool {
     public override void BuildPreview(Preview pv,V2 cursor){
         switch(_mode){
             case Mode.CenterRadius:
-                if(_pts.Count==1) { double r=cursor.DistanceTo(_pts[0])/(_diameter?2:1); if(r>Geo.EPS) pv.Entities.Add(new CircleEnt(_pts[0],r)); pv.Guides.Add((_pts[0],cursor)); }
+                if(_pts.Count==1) { double r=cursor.DistanceTo(_pts[0])/(_diameter?2:1); if(r>Geo.Eps) pv.Entities.Add(new CircleEnt(_pts[0],r)); pv.Guides.Add((_pts[0],cursor)); }
                 break;
             case Mode.TwoPoint:
                 if(_pts.Count==1 && !cursor.Near(_pts[0])) pv.Entities.Add(new CircleEnt((_pts[0]+cursor)/2,cursor.DistanceTo(_pts[0])/2));
@@ -88,7 +88,7 @@ public sealed class ArcTool : Tool {
     ArcEnt? Make(V2 last){
         if(_center){
             if(_pts.Count<2) return null;
-            V2 c=_pts[0]; double r=_pts[1].DistanceTo(c); if(r<Geo.EPS) return null;
+            V2 c=_pts[0]; double r=_pts[1].DistanceTo(c); if(r<Geo.Eps) return null;
             // The radius comes from the start point. The end point only sets the end angle, so its
             // distance from the centre does not matter.
             return new ArcEnt(c,r,Geo.Norm((_pts[1]-c).Angle),Geo.Norm((last-c).Angle));   // CCW sweep from start to end
@@ -123,7 +123,7 @@ public sealed class EllipseTool : Tool {
     public override void Begin()=>Ask("Mittelpunkt der Ellipse angeben",InputKind.Point);
     EllipseEnt? Make(V2 p){
         if(_c is not {} c || _axis is not {} a) return null;
-        V2 u=a-c; if(u.Length<Geo.EPS) return null;
+        V2 u=a-c; if(u.Length<Geo.Eps) return null;
         // Only the cursor's distance from the first axis line counts, so any point on a line
         // parallel to it gives the same ellipse.
         V2 nrm=(p-c); var other=Math.Abs(nrm.Dot(u.Perp.Normalized()));
@@ -134,7 +134,7 @@ public sealed class EllipseTool : Tool {
     /// Ratio 0.4. With other 20 the major turns 90° to length 20 and Ratio becomes 0.5.
     /// </summary>
     static EllipseEnt? MakeWith(V2 c,V2 major,double other)
-        => other<Geo.EPS ? null : other> major.Length ? new EllipseEnt{C=c,Major=major.Perp.Normalized()*other,Ratio=major.Length/other}
+        => other<Geo.Eps ? null : other> major.Length ? new EllipseEnt{C=c,Major=major.Perp.Normalized()*other,Ratio=major.Length/other}
                                                        : new EllipseEnt{C=c,Major=major,Ratio=other/major.Length};
     public override void OnNumber(double v) {
         if(_c is {} c && _axis is {} a) {

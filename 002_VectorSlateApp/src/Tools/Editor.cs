@@ -275,7 +275,7 @@ namespace VectorSlate.App.Tools
             SelectionChanged?.Invoke();
         }
 
-        public void CopyToClipboard(bool cut)
+        public void CopyToClipboard(bool cut = false)
         {
             // Clones keep the clipboard independent of later edits. Cut copies locked objects too,
             // but removes only unlocked ones.

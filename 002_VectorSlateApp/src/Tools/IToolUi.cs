@@ -9,7 +9,7 @@ public interface IToolUi
 {
     /// Completato il gesto del testo: apre il dialogo per valore, altezza,
     /// rotazione e allineamento; null se annullato.
-    Task<(string value, double height, double rotationDeg, TextAlign align)?>
+    Task<(string text, double height, double rotDeg, TextAlign align)?>
         EditTextAsync(string title, string text, double height,
                       double rotationDeg, TextAlign align);
     /// Completato il gesto della forma chiusa: apre il dialogo per pattern,

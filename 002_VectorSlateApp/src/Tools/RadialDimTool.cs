@@ -35,7 +35,7 @@ namespace VectorSlate.App.Tools
 				case PolyEnt pl:
 					// For a polyline, the arc segment nearest the pick point supplies centre and
 					// radius. Without one, nothing is taken and the tool keeps waiting for a pick.
-					var arc = pl.Prims().OfType<ArcP>().OrderBy(x => x.Distance(at)).FirstOrDefault();
+					var arc = pl.Prims().OfType<ArcP>().OrderBy(x => PrimMath.Distance(x, at)).FirstOrDefault();
 					if (arc is null) return;
 					_c = arc.C; _r = arc.R;
 					break;
