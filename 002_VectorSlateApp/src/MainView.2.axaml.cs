@@ -50,7 +50,7 @@ public sealed partial class MainView : UserControl
     {
         var weights = new List<double>();
         // −1 marks "by layer" and sits at index 0.
-        if (allowByLayer) weights.Add(-1);
+        weights.Add(-1);
         weights.AddRange(LineTypes.Weights);
         var cb = new ComboBox
         {

@@ -404,7 +404,7 @@ public sealed partial class MainView : UserControl
     {
         // Only the first .dxf among the dropped files is opened; if there is none, nothing
         // happens.
-        var file = e.Data.GetFiles()?.OfType<IStorageFile>()
+        var file = e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>()
             .FirstOrDefault(f => f.Name.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase));
         if (file != null) await OpenStorageFileAsync(file);
     }

@@ -121,7 +121,7 @@ namespace VectorSlate.App
                     inner.Children.Add(admin);
                     pick.Content = inner;
                     var vis = SmallTool(l.Visible ? MaterialIconKind.Eye : MaterialIconKind.EyeOff, "Sichtbar (EIN/AUS/FREEZE)",
-                        () => { l.Visible = !l.Visible; _ed.Commit("Layer-Sichtbarkeit", () => { }); Rebuild(); });
+                        () => { _ed.Commit("Layer-Sichtbarkeit", () => l.Visible = !l.Visible); Rebuild(); });
                     DockPanel.SetDock(vis, Dock.Right);
                     row.Children.Add(vis); row.Children.Add(pick);
                     list.Children.Add(row);

@@ -12,6 +12,7 @@ using VectorSlate.App.Tools;
 using VectorSlate.App.Views;
 using VectorSlate.Core.Model;
 using VectorSlate.Core.Ops;
+using Drawing = VectorSlate.Core.Model.Drawing;
 
 namespace VectorSlate.App;
 

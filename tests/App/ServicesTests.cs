@@ -41,10 +41,11 @@ public class ServicesTests
             await ctx.Response.OutputStream.WriteAsync(body);
             ctx.Response.Close();
         });
+        var previous = Platform.Current;
         Platform.Current = new TempPlatform(dir);
         var offer = new UpdateOffer("9.9.9", "abcdef0", "9.9.9", $"http://127.0.0.1:{p}/vectorslate.deb", sha, size, null);
         try { return await UpdateService.DownloadAsync(offer, new Progress<double>(), CancellationToken.None); }
-        finally { await serve; }
+        finally { Platform.Current = previous; await serve; }
     }
 
     static readonly byte[] Body = "VectorSlate-Paket"u8.ToArray();
@@ -101,13 +102,14 @@ public class ServicesTests
     public void CadFontsMeasureTextBoxes()
     {
         CadFonts.Initialize();
+        Assert.Equal("Inter", CadFonts.SkTypeface.FamilyName);
         Assert.InRange(CadFonts.CapRatio, 0.5, 0.9);
         double w = CadFonts.MeasureWorld("WWW", 10);
         Assert.True(w > CadFonts.MeasureWorld("iii", 10));
         Assert.Equal(w, TextEnt.Measure("WWW", 10));
     }
 
-    // LinuxPlatform (internal) with PATH narrowed to a folder holding fake tools.
+    // LinuxPlatform with PATH narrowed to a folder holding fake tools.
     static async Task<(string? msg, string dir)> Install(bool withInstaller)
     {
         string dir = TempDir(), dl = Path.Combine(dir, "dl");
@@ -121,8 +123,7 @@ public class ServicesTests
         if (withInstaller) Script("gnome-software", $"echo \"$@\" > {dir}/called");
         string src = Path.Combine(dir, "vectorslate.deb");
         File.WriteAllText(src, "deb");
-        var type = Type.GetType("VectorSlate.Linux.LinuxPlatform, VectorSlate.Linux", true)!;
-        var platform = (DesktopPlatform)Activator.CreateInstance(type, true)!;
+        var platform = new VectorSlate.Linux.LinuxPlatform();
         string? path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", dir);
         try { return (await platform.InstallUpdateAsync(src), dir); }

@@ -306,8 +306,10 @@ public static class DxfIO
                 var arc = d.AngularArc();
                 // The legs are at least 1e-6 long, so both points stay apart from the centre even
                 // if P2 or P3 coincide with it.
-                var p2 = d.P1 + V2.Polar(arc.A0, Math.Max(d.P1.DistanceTo(d.P2), 1e-6));
-                var p3 = d.P1 + V2.Polar(arc.A1, Math.Max(d.P1.DistanceTo(d.P3), 1e-6));
+                // The complementary arc starts on leg P3, so each leg keeps its own length.
+                bool rev = arc.A0 != (d.P2 - d.P1).Angle;
+                var p2 = d.P1 + V2.Polar(arc.A0, Math.Max(d.P1.DistanceTo(rev ? d.P3 : d.P2), 1e-6));
+                var p3 = d.P1 + V2.Polar(arc.A1, Math.Max(d.P1.DistanceTo(rev ? d.P2 : d.P3), 1e-6));
                 var a = new Angular3PointDimension(V(d.P1), V(p2), V(p3), arc.R, ds);
                 a.SetDimensionLinePosition(V(d.Loc));
                 dim = a;

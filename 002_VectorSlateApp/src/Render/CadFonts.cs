@@ -22,8 +22,9 @@ public static class CadFonts
         try
         {
             // The same file Avalonia registers as fonts:Inter; without it Skia's default font is
-            // kept.
-            using var stream = AssetLoader.Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf"));
+            // kept. The standard loader reads it also in batch export, where no Avalonia
+            // application (and so no registered AssetLoader) exists.
+            using var stream = new StandardAssetLoader().Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf"));
             SkTypeface = SKTypeface.FromStream(stream) ?? SKTypeface.Default;
         }
         catch { }

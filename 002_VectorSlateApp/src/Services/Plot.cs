@@ -123,8 +123,8 @@ public static class Plot
         void Cell(double x, double y, double cw, string label, string value)
         {
             Rect(x, y, x + cw, y + TbH / 3, 0.35);
-            p.Text(label, new V2((x + 1.5) * k, (y + 2.8) * k), 1.8 / CadFonts.CapRatio * k, 0, TextAlign.Left, black);
-            p.Text(value, new V2((x + 1.5) * k, (y + 6.8) * k), 3.5 / CadFonts.CapRatio * k, 0, TextAlign.Left, black);
+            p.Text(label, new V2((x + 1.5) * k, (y + 2.5) * k), 1.8 / CadFonts.CapRatio * k, 0, TextAlign.Left, black);
+            p.Text(value, new V2((x + 1.5) * k, (y + 7) * k), 3.5 / CadFonts.CapRatio * k, 0, TextAlign.Left, black);
         }
 
         Rect(fl, ft, fr, fb, 0.7);
