@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 using VectorSlate.App;
 using VectorSlate.App.Services;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(VectorSlate.Tests.App.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
