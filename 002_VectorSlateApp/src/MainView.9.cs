@@ -77,9 +77,10 @@ public sealed partial class MainView : UserControl {
         RefreshLayerUi();
         RefreshProperties();
         RefreshPrompt();
-        UpdateTitle();
         AttachedToVisualTree += async (_, _) =>
         {
+            // The window subscribes to TitleChanged after the view is built, so the title is sent once attached.
+            UpdateTitle();
             if (TopLevel.GetTopLevel(this) is { } top) { top.BackRequested -= OnBackRequested; top.BackRequested += OnBackRequested; }
             if (_started) return;
             _started = true;

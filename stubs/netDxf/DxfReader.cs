@@ -20,6 +20,7 @@ internal sealed class DxfReader
     readonly Dictionary<string, Block> blocks = new(StringComparer.OrdinalIgnoreCase);
     readonly List<(Insert, string)> inserts = new();
     readonly List<(Dimension, string)> dimensions = new();
+    DxfVersion version;
 
     // ---- version check and group pairs ------------------------------------------------
 
@@ -126,10 +127,10 @@ internal sealed class DxfReader
         var data = ReadAll(stream);
         bool binary = IsBinary(data);
         // Up to AC1018 strings are in the code page (ANSI_1252) with \U+XXXX for other characters; later UTF-8.
-        var enc = VersionOf(Pairs(data, binary, Encoding.Latin1)) >= DxfVersion.AutoCad2007 ? Encoding.UTF8
-            : CodePagesEncodingProvider.Instance.GetEncoding(1252) ?? Encoding.Latin1;
-        var pairs = Pairs(data, binary, enc).Select(x => (x.Code, x.Value.Contains("\\U+") ? Unicode.Replace(x.Value, m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString()) : x.Value)).ToList();
-        var r = new DxfReader();
+        var r = new DxfReader { version = VersionOf(Pairs(data, binary, Encoding.Latin1)) };
+        var enc = r.version >= DxfVersion.AutoCad2007 ? Encoding.UTF8 : CodePagesEncodingProvider.Instance.GetEncoding(1252) ?? Encoding.Latin1;
+        var pairs = Pairs(data, binary, enc).Select(x => (x.Code, x.Code == 0 ? x.Value.Trim()
+            : x.Value.Contains("\\U+") ? Unicode.Replace(x.Value, m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString()) : x.Value)).ToList();
         for (int i = 0; i + 1 < pairs.Count; i++)
         {
             if (pairs[i] != (0, "SECTION") || pairs[i + 1].Item1 != 2) continue;
@@ -189,7 +190,7 @@ internal sealed class DxfReader
         var res = new List<Rec>();
         foreach (var (c, v) in sec)
         {
-            if (c == 0) res.Add(new Rec(v.Trim()));
+            if (c == 0) res.Add(new Rec(v));
             else if (res.Count > 0) res[^1].P.Add((c, v));
         }
         return res;
@@ -483,7 +484,8 @@ internal sealed class DxfReader
                             var ctrl = new List<Vector3>();
                             var w = new List<double>();
                             for (int q = 0; q < nc; q++) { ctrl.Add(Pt(10).To3()); w.Add(N(42, 1)); }
-                            int nf = (int)N(97);
+                            // Fit data (group 97) exists in spline edges from AutoCAD 2010 on.
+                            int nf = version >= DxfVersion.AutoCad2010 ? (int)N(97) : 0;
                             var fit = Enumerable.Range(0, nf).Select(_ => Pt(11).To3()).ToArray();
                             Pt(12); Pt(13);
                             edges.Add(new Spline(deg, ctrl.ToArray(), w.ToArray(), knots, fit, periodic));

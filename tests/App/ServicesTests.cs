@@ -136,7 +136,7 @@ public class ServicesTests
         var (msg, dir) = await Install(true);
         Assert.Contains("Paketinstallation geöffnet", msg);
         string called = Path.Combine(dir, "called");
-        for (int i = 0; i < 50 && !File.Exists(called); i++) await Task.Delay(100);
+        for (int i = 0; i < 50 && !File.Exists(called); i++) await Task.Delay(100, TestContext.Current.CancellationToken);
         Assert.Equal($"--local-filename {dir}/dl/vectorslate.deb", File.ReadAllText(called).Trim());
     }
 

@@ -19,8 +19,8 @@ public static class CoordInput
 
         // Keywords are matched only on a leading letter, so "1e3", "@..." and "#..." never hit a
         // keyword. An exact match beats a prefix, so a keyword that is a prefix of another keyword
-        // can still be chosen.
-        if (keywords is { Count: > 0 } && char.IsLetter(s[0]))
+        // can still be chosen. A keyword led by a digit ("3P", "2P") is matched only exactly.
+        if (keywords is { Count: > 0 } && (char.IsLetter(s[0]) || keywords.Contains(s, StringComparer.OrdinalIgnoreCase)))
         {
             var exact = keywords.FirstOrDefault(k => string.Equals(k, s, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return new KeywordInput(exact);

@@ -38,10 +38,10 @@ namespace VectorSlate.App.Tools
 			// Requiring a committed segment guarantees at least one point remains for Base.
 			if (k == "Zurück" && _made.Count > 0)
 			{
-				Ed.Undo();                                    // die letzte Strecke
+				Ed.History.Undo(Doc);                         // die letzte Strecke
 				_made.RemoveAt(_made.Count - 1);
 				_pts.RemoveAt(_pts.Count - 1);
-				Base = _pts[^1];
+				Base = Ed.LastPoint = _pts[^1];
 				Ask("Nächsten Punkt angeben", InputKind.Point,
 					_pts.Count >= 3 ? new[] { "Schließen", "Zurück" } : new[] { "Zurück" });
 			}

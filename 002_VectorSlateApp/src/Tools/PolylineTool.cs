@@ -81,7 +81,7 @@ namespace VectorSlate.App.Tools
 					_poly.Bulges.RemoveAt(_poly.Bulges.Count - 1);
 					// The new last point starts no segment yet, so its bulge is reset.
 					_poly.Bulges[^1] = 0;
-					Base = _poly.Pts[^1];
+					Base = Ed.LastPoint = _poly.Pts[^1];
 					Next();
 					break;
 				case "Schließen" when _poly.Pts.Count >= 3:

@@ -340,8 +340,9 @@ public sealed class CadCanvas : Control
         base.OnPointerReleased(e);
         var sp = e.GetPosition(this);
         if (e.Pointer.Type == PointerType.Touch) { TouchUp(e.Pointer.Id, sp); return; }
-        e.Pointer.Capture(null);
+        // EndDrag first: releasing the capture raises PointerCaptureLost, which clears a window drag.
         EndDrag(sp, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+        e.Pointer.Capture(null);
     }
 
     private void EndDrag(Point pt, bool shift)
