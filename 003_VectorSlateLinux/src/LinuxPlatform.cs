@@ -11,7 +11,7 @@ namespace VectorSlate.Linux;
 /// to the desktop's package installer.</summary>
 internal sealed class LinuxPlatform : DesktopPlatform
 {
-    public override async Task<string> InstallUpdateAsync(string file)
+    public override async Task<string?> InstallUpdateAsync(string file)
     {
         var downloads = DownloadDirectory();
         Directory.CreateDirectory(downloads);

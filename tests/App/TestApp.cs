@@ -31,9 +31,13 @@ public static class TestApp
 /// <summary>Opens the real MainView in its MainWindow and drives it as a user does.</summary>
 public static class Ui
 {
+    static MainView? _last;
+
     public static (Avalonia.Controls.Window Window, MainView View) Start(string? file = null, double width = 1400)
     {
-        var view = new MainView(file);
+        // Earlier views stay open; their autosave timers are stopped so no recovery copy appears mid-run.
+        if (_last != null) Field<Avalonia.Threading.DispatcherTimer>(_last, "_autosave").Stop();
+        var view = _last = new MainView(file);
         var window = new MainWindow(view) { Width = width, Height = 900 };
         window.Show();
         Pump();

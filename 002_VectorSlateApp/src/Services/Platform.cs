@@ -35,7 +35,7 @@ public abstract class DesktopPlatform : Platform
 {
     /// <summary>~/.config/vectorslate unter Linux.</summary>
     public override string DataDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo.Low);
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppInfo.Low);
 
     /// <summary>$XDG_CACHE_HOME/vectorslate, sonst ~/.cache/vectorslate.</summary>
     public override string CacheDirectory => Path.Combine(
