@@ -75,4 +75,28 @@ public class StartTests
         Assert.False(Ui.Field<bool>(v, "_compact"));
         Assert.True(Ui.Field<TextBox>(v, "_cmd").IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public void Closing_with_unsaved_changes_asks_first_and_keeps_the_window_size()
+    {
+        var (w, v) = Ui.Start();
+        Ui.Type(w, v, "L"); Ui.Type(w, v, "0,0"); Ui.Type(w, v, "10,0"); Ui.Type(w, v, "");
+        w.Width = 1234;
+        Ui.Pump();
+        w.Close();
+        Ui.Pump();
+        Assert.True(w.IsVisible);
+        var dialogs = Ui.Field<Neo.Ui.DialogHost>(v, "Dialogs");
+        Assert.True(dialogs.HasOpenDialog);
+        dialogs.CancelTop();
+        Ui.Pump();
+        Assert.True(w.IsVisible);
+        w.Close();
+        Ui.Pump();
+        var discard = dialogs.GetVisualDescendants().OfType<Button>().First(b => (b.Content as string) == "Nicht speichern");
+        discard.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Ui.Pump(10);
+        Assert.False(w.IsVisible);
+        Assert.Equal(1234, VectorSlate.App.VectorSlateApp.Settings.WindowWidth);
+    }
 }
