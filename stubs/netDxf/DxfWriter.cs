@@ -382,11 +382,10 @@ internal sealed class DxfWriter
                 Along(Txt(Num(Math.Abs(p2.Minus(p1).Dot(dir)), st.LengthPrecision, st.SuppressLinearTrailingZeros)), d1.Plus(d2).Times(0.5), dir.Angle());
                 break;
             }
-            case RadialDimension or DiametricDimension:
+            case CircleDimension cd:
             {
                 bool dia = d is DiametricDimension;
-                var (c, rp, t) = d is RadialDimension r ? (r.CenterPoint, r.ReferencePoint, r.TextReferencePoint)
-                    : (((DiametricDimension)d).CenterPoint, ((DiametricDimension)d).ReferencePoint, ((DiametricDimension)d).TextReferencePoint);
+                var (c, rp, t) = (cd.CenterPoint, cd.ReferencePoint, cd.TextReferencePoint);
                 double rad = rp.Minus(c).Length();
                 var u = rp.Minus(c).Unit();
                 bool outside = t.Minus(c).Length() > rad + 1e-9;

@@ -365,21 +365,22 @@ public sealed class AlignedDimension : Dimension
     }
 }
 
-public sealed class RadialDimension : Dimension
+/// <summary>Radius or diameter dimension: centre, a point on the circle and the text position.</summary>
+public abstract class CircleDimension : Dimension
 {
-    internal RadialDimension() { }
-    public RadialDimension(Vector2 centerPoint, Vector2 referencePoint, DimensionStyle style)
-    {
-        CenterPoint = centerPoint; ReferencePoint = referencePoint; TextReferencePoint = referencePoint; Style = style;
-    }
     public Vector2 CenterPoint { get; internal set; }
-    /// <summary>The point on the circle.</summary>
+    /// <summary>The point on the circle; a diameter's dimension line runs on to the opposite point.</summary>
     public Vector2 ReferencePoint { get; internal set; }
     /// <summary>Middle of the text (group 11).</summary>
     public Vector2 TextReferencePoint { get; set; }
     public bool TextPositionManuallySet { get; set; }
     /// <summary>The dimension line runs to the point, where the text sits.</summary>
     public void SetDimensionLinePosition(Vector2 point) => TextReferencePoint = point;
+
+    internal void Set(Vector2 centerPoint, Vector2 referencePoint, DimensionStyle style)
+    {
+        CenterPoint = centerPoint; ReferencePoint = referencePoint; TextReferencePoint = referencePoint; Style = style;
+    }
 
     internal override void Map(Xf m)
     {
@@ -388,25 +389,16 @@ public sealed class RadialDimension : Dimension
     }
 }
 
-public sealed class DiametricDimension : Dimension
+public sealed class RadialDimension : CircleDimension
+{
+    internal RadialDimension() { }
+    public RadialDimension(Vector2 centerPoint, Vector2 referencePoint, DimensionStyle style) => Set(centerPoint, referencePoint, style);
+}
+
+public sealed class DiametricDimension : CircleDimension
 {
     internal DiametricDimension() { }
-    public DiametricDimension(Vector2 centerPoint, Vector2 referencePoint, DimensionStyle style)
-    {
-        CenterPoint = centerPoint; ReferencePoint = referencePoint; TextReferencePoint = referencePoint; Style = style;
-    }
-    public Vector2 CenterPoint { get; internal set; }
-    /// <summary>The point on the circle; the dimension line runs to the opposite point.</summary>
-    public Vector2 ReferencePoint { get; internal set; }
-    public Vector2 TextReferencePoint { get; set; }
-    public bool TextPositionManuallySet { get; set; }
-    public void SetDimensionLinePosition(Vector2 point) => TextReferencePoint = point;
-
-    internal override void Map(Xf m)
-    {
-        base.Map(m);
-        CenterPoint = m.Apply(CenterPoint); ReferencePoint = m.Apply(ReferencePoint); TextReferencePoint = m.Apply(TextReferencePoint);
-    }
+    public DiametricDimension(Vector2 centerPoint, Vector2 referencePoint, DimensionStyle style) => Set(centerPoint, referencePoint, style);
 }
 
 public sealed class Angular3PointDimension : Dimension
