@@ -85,6 +85,8 @@ public class DxfTests
                 Loops = { new HatchLoop { Pts = [P(0, 0), P(20, 0), P(20, 20), P(0, 20)], Bulges = [0, 0, 0, 0] },
                           new HatchLoop { Pts = [P(5, 5), P(15, 5), P(15, 15)], Bulges = [0, 0.4, 0] } }
             },
+            // A circle: two points whose bulges close the loop.
+            new HatchEnt { Pattern = "SOLID", Loops = { new HatchLoop { Pts = [P(30, 0), P(40, 0)], Bulges = [1, 1] } } },
         };
         for (int a = 0; a < 3; a++)
         {

@@ -233,9 +233,8 @@ public sealed partial class MainView : UserControl
             {
                 // An unchanged value (within 1e-9) is not applied, so it does not create an undo
                 // step.
-                if (Math.Abs(v - value) > 1e-9) apply(v);
-                // This formats the captured original value, not v. The new value shows only once
-                // the panel is rebuilt.
+                if (Math.Abs(v - value) > 1e-9) { apply(v); value = v; }
+                // The field remembers what it applied, so losing focus after Enter changes nothing.
                 tb.Text = CoordInput.Fmt(value, decimals);         // normalisieren
             }
             else tb.Text = CoordInput.Fmt(value, decimals);        // zurück zum Alten

@@ -260,7 +260,7 @@ public sealed partial class MainView : UserControl
     {
         var grid = new WrapPanel { MaxWidth = 420 };
         CadColor? chosen = null;
-        foreach (var c in QuickColors.Concat(Enumerable.Range(10, 24).Select(i => CadColor.Aci(i * 10))))
+        foreach (var c in QuickColors.Concat(Enumerable.Range(1, 24).Select(i => CadColor.Aci(i * 10))))
         {
             // The by-layer entry is hidden where by-layer is not allowed.
             if (c.IsByLayer && !allowByLayer) continue;

@@ -66,8 +66,6 @@ public sealed partial class MainView : UserControl {
         Canvas.MenuRequested += ShowCanvasMenu;
         Canvas.EntityDoubleClicked += OnEntityDoubleClicked;
         _cmd.AddHandler(KeyDownEvent, OnCmdKeyDown, RoutingStrategies.Tunnel);
-        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
-        AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
         DragDrop.SetAllowDrop(this, true);
         AddHandler(DragDrop.DropEvent, OnDrop);
         _autosave.Tick += (_, _) => AutoSave();
@@ -81,7 +79,13 @@ public sealed partial class MainView : UserControl {
         {
             // The window subscribes to TitleChanged after the view is built, so the title is sent once attached.
             UpdateTitle();
-            if (TopLevel.GetTopLevel(this) is { } top) { top.BackRequested -= OnBackRequested; top.BackRequested += OnBackRequested; }
+            if (TopLevel.GetTopLevel(this) is { } top)
+            {
+                top.BackRequested -= OnBackRequested; top.BackRequested += OnBackRequested;
+                // Keys are taken at the TopLevel, so they still arrive when the focused control was removed.
+                top.RemoveHandler(KeyDownEvent, OnPreviewKeyDown); top.AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+                top.RemoveHandler(TextInputEvent, OnPreviewTextInput); top.AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
+            }
             if (_started) return;
             _started = true;
             _autosave.Start();

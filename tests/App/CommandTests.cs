@@ -222,6 +222,22 @@ public class CommandTests
         Assert.Equal(4, Cad.Doc(v).Entities.Count);
     }
 
+    [AvaloniaFact]
+    public void Click_into_a_hatch_fill_picks_it_but_not_inside_its_island_and_X_explodes_it()
+    {
+        var (w, v) = Start();
+        Cad.Add(v, Shapes.Rect(new V2(0, 0), new V2(40, 40)));
+        Cad.Add(v, new CircleEnt(new V2(25, 25), 5));
+        Cad.Type(w, v, "H|8,8|");
+        var h = Assert.Single(Cad.Doc(v).Entities.OfType<HatchEnt>());
+        Cad.Click(w, v, 25, 25);
+        Assert.Empty(Ui.Ed(v).Selection);
+        Cad.Click(w, v, 10, 30);
+        Assert.Same(h, Assert.Single(Ui.Ed(v).Selection));
+        Cad.Type(w, v, "X");
+        Assert.DoesNotContain(Cad.Doc(v).Entities, e => e is HatchEnt);
+    }
+
     // ---- Modify ---------------------------------------------------------------
 
     static void Setup(MainView v, string setup)

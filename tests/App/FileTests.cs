@@ -284,6 +284,19 @@ public class FileTests
         finally { File.Delete(Recovery); }
     }
 
+    [AvaloniaFact]
+    public void Hatch_of_a_circle_is_in_the_file_that_Ctrl_S_writes()
+    {
+        var path = Dxf("kreis.dxf", 0);
+        var (w, v) = Start(path);
+        Cad.Add(v, new CircleEnt(new V2(50, 50), 10));
+        Cad.Type(w, v, "H|O");
+        Cad.Click(w, v, 60, 50);
+        Save(w, v);
+        var loop = Assert.Single(Assert.Single(DxfIO.Load(path).Drawing.Entities.OfType<HatchEnt>()).Loops);
+        Assert.Equal("2 Punkte, 1 1", $"{loop.Pts.Count} Punkte, {string.Join(" ", loop.Bulges)}");
+    }
+
     [AvaloniaTheory]
     [InlineData(0, "%PDF")]
     [InlineData(1, "\x89PNG")]

@@ -181,6 +181,44 @@ public class LayerSettingsTests
     }
 
     [AvaloniaFact]
+    public void Keys_reach_the_program_after_the_clicked_control_is_rebuilt()
+    {
+        var (w, v) = Ui.Start();
+        Mouse(w, Btn(LayerRow(v, "Kontur"), "Sichtbar – ausblenden"));
+        w.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control); Ui.Pump();
+        Assert.True(L(v, "Kontur").Visible);
+        Mouse(w, Btn(Ui.Field<StackPanel>(v, "_tabStrip"), "Datei"));
+        w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None); Ui.Pump();
+        w.KeyTextInput("L"); w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None); Ui.Pump();
+        Assert.IsType<VectorSlate.App.Tools.LineTool>(Ed(v).Active);
+    }
+
+    [AvaloniaFact]
+    public void Properties_value_applied_with_Enter_stays_when_the_focus_moves_on()
+    {
+        var (w, v) = Ui.Start();
+        var line = Add(v, new LineEnt(new V2(0, 0), new V2(10.123456, 0)));
+        Select(v, line);
+        Enter(w, Boxes(Ui.Field<StackPanel>(v, "_props"))[4], "50");
+        Ui.Field<CadCanvas>(v, "Canvas").Focus(); Ui.Pump();
+        Assert.Equal(new V2(50, 0), line.B);
+        Undo(v);
+        Assert.Equal(new V2(10.123456, 0), ((LineEnt)Doc(v).Entities[0]).B);
+    }
+
+    [AvaloniaFact]
+    public void Colour_picker_offers_only_ACI_colours_up_to_hue_240()
+    {
+        var (w, v) = Ui.Start();
+        Click(LayerRow(v, "Kontur"), "Layerfarbe");
+        var tips = All<Button>(Top(v)).Select(b => ToolTip.GetTip(b) as string).Where(t => t?.StartsWith("Farbe ") == true).ToList();
+        // After the quick colours 8, 9, 30, 40, 150 and 210 the hue row runs 10 … 240.
+        Assert.Equal(Enumerable.Range(1, 24).Select(i => CadColor.Aci(i * 10).Describe()), tips.Skip(6));
+        Mouse(w, Btn(Top(v), tips[^1]!));
+        Assert.Equal(CadColor.Aci(240), L(v, "Kontur").Color);
+    }
+
+    [AvaloniaFact]
     public void Properties_panel_changes_any_selection_and_one_line_geometry()
     {
         var (w, v) = Ui.Start();

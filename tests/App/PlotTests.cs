@@ -82,6 +82,23 @@ public class PlotTests
     }
 
     [Fact]
+    public void Current_view_area_plots_only_what_is_in_it()
+    {
+        var d = new Drawing();
+        d.Entities.Add(new CircleEnt(new V2(0, 0), 10));
+        d.Entities.Add(new LineEnt(new V2(50, -10), new V2(50, 10)));    // on the sheet, beside the view
+        var view = new Box(-15, -15, 15, 15);
+        PlotOptions O(Box? area) => new() { Landscape = true, Scale = "1:1", Dpi = 50, TitleBlock = false, Area = area };
+        using var whole = SKBitmap.Decode(Plot.Png(d, O(null)));
+        using var part = SKBitmap.Decode(Plot.Png(d, O(view)));
+        Assert.InRange(InkWidth(whole), 115, 121);           // 60 mm at 50 dpi = 118 px
+        Assert.InRange(InkWidth(part), 37, 42);              // the circle alone: 20 mm = 39.4 px
+        const string straight = @" m\s+[\d.]+ [\d.]+ l\s";                // a move straight followed by a line
+        Assert.Matches(straight, Content(Plot.Pdf(d, O(null))));
+        Assert.DoesNotMatch(straight, Content(Plot.Pdf(d, O(view))));
+    }
+
+    [Fact]
     public void BatchExport_ExitCodes()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;

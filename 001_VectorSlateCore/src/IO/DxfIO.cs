@@ -230,9 +230,9 @@ public static class DxfIO
                     }).ToList();
                     pattern = new HatchPattern(def.Name, defs, def.Title) { Scale = h.Scale > 0 ? h.Scale : 1.0, Angle = h.Angle };
                 }
-                // Boundaries with fewer than three points are dropped, and missing bulges count as
-                // 0.
-                var paths = h.Loops.Where(l => l.Pts.Count >= 3).Select(l => new HatchBoundaryPath(new EntityObject[]
+                // Boundaries with fewer than three points are dropped unless two bulges close them (a
+                // circle), and missing bulges count as 0.
+                var paths = h.Loops.Where(l => l.Pts.Count >= 3 || l.Pts.Count == 2 && l.Bulges.Count >= 2 && l.Bulges[0] != 0 && l.Bulges[1] != 0).Select(l => new HatchBoundaryPath(new EntityObject[]
                 {
                     new Polyline2D(l.Pts.Select((q, i) => new Polyline2DVertex(V(q), i < l.Bulges.Count ? l.Bulges[i] : 0)), true)
                 })).ToList();

@@ -39,6 +39,13 @@ public sealed class HatchEnt : Entity
         Scale *= m.Scale;
     }
 
+    /// <summary>0 inside the outer loop and outside its islands, so a click into the fill picks the hatch.</summary>
+    public override double Distance(V2 p)
+    {
+        var polys = Loops.Select(l => l.Flatten()).Where(q => q.Count >= 3).ToList();
+        return polys.Count > 0 && PrimMath.InPolygon(polys[0], p) && !polys.Skip(1).Any(q => PrimMath.InPolygon(q, p)) ? 0 : base.Distance(p);
+    }
+
     /// <summary>Die Knoten aller Konturen nacheinander.</summary>
     public override List<V2> Grips() => Loops.SelectMany(l => l.Pts).ToList();
 

@@ -104,8 +104,11 @@ public static class Plot
 
         using var p = new SkiaPainter(c);
         c.Save();
-        c.ClipRect(new SKRect((float)(al * k), (float)(at * k), (float)(ar * k), (float)(ab * k)));
         var clip = Box.FromPoints(xf.W(new V2(al * k, at * k)), xf.W(new V2(ar * k, ab * k)));
+        // A given area (the current view) clips as well: the intersection of both.
+        if (o.Area is Box a) clip = new Box(Math.Max(clip.MinX, a.MinX), Math.Max(clip.MinY, a.MinY), Math.Min(clip.MaxX, a.MaxX), Math.Min(clip.MaxY, a.MaxY));
+        var dc = Box.FromPoints(xf.D(clip.Min), xf.D(clip.Max));
+        c.ClipRect(new SKRect((float)dc.MinX, (float)dc.MinY, (float)dc.MaxX, (float)dc.MaxY));
         SceneWalker.Draw(d, p, xf, clip, new SceneOptions
         {
             Paper = true, PlotOnly = true, Monochrome = o.Monochrome,
