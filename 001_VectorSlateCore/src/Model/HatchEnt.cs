@@ -42,9 +42,12 @@ public sealed class HatchEnt : Entity
     /// <summary>0 inside the outer loop and outside its islands, so a click into the fill picks the hatch.</summary>
     public override double Distance(V2 p)
     {
-        var polys = Loops.Select(l => l.Flatten()).Where(q => q.Count >= 3).ToList();
+        var polys = Polygons();
         return polys.Count > 0 && PrimMath.InPolygon(polys[0], p) && !polys.Skip(1).Any(q => PrimMath.InPolygon(q, p)) ? 0 : base.Distance(p);
     }
+
+    /// <summary>The loops flattened to polygons; loops with fewer than three points are left out.</summary>
+    List<List<V2>> Polygons() => Loops.Select(l => l.Flatten()).Where(p => p.Count >= 3).ToList();
 
     /// <summary>Die Knoten aller Konturen nacheinander.</summary>
     public override List<V2> Grips() => Loops.SelectMany(l => l.Pts).ToList();
@@ -70,7 +73,7 @@ public sealed class HatchEnt : Entity
     {
         var res = new List<SegP>();
         if (IsSolid) return res;
-        var polys = Loops.Select(l => l.Flatten()).Where(p => p.Count >= 3).ToList();
+        var polys = Polygons();
         if (polys.Count == 0) return res;
         double sc = Scale > 0 ? Scale : 1.0;
         foreach (var f in HatchPatterns.Find(Pattern).Families)
