@@ -9,8 +9,8 @@ public class CoreUpdateTests
 {
     static readonly string Sha = new('a', 64);
 
-    static string Manifest(string name = "VectorSlate", string url = "https://dl.example/v.exe", string version = "1.6.0") =>
-        "{\"programs\":[{\"name\":\"" + name + "\",\"version\":\"" + version + "\",\"commit\":\"abcdef1234\"," +
+    static string Manifest(string name = "VectorSlate", string url = "https://dl.example/v.exe", string version = "1.6.0", string commit = "abcdef1234") =>
+        "{\"programs\":[{\"name\":\"" + name + "\",\"version\":\"" + version + "\",\"commit\":\"" + commit + "\"," +
         "\"files\":{\"exe\":{\"sha256\":\"" + Sha + "\",\"url\":\"" + url + "\",\"size\":123}}}]}";
 
     [Fact]
@@ -30,8 +30,10 @@ public class CoreUpdateTests
     [InlineData("1.6.0", null)]                        // no local commit to compare
     [InlineData("1.7.0+1111111", null)]                // local is newer
     [InlineData("1.6.0-rc1+1111111", "1.6.0")]         // release beats its pre-release
-    public void Evaluate_compares_version_and_build(string local, string? label) =>
-        Assert.Equal(label, UpdateCheck.Evaluate(Manifest(), local)?.Label);
+    [InlineData("1.6.0+abcdef1", "1.6.0 (abcdef1, neue Icons)", "abcdef1.2")]  // rebuild of the same source
+    [InlineData("1.6.0+abcdef1.2", null, "abcdef1234.2")]                      // same rebuild (short hash)
+    public void Evaluate_compares_version_and_build(string local, string? label, string commit = "abcdef1234") =>
+        Assert.Equal(label, UpdateCheck.Evaluate(Manifest(commit: commit), local)?.Label);
 
     [Fact]
     public void Evaluate_falls_back_to_legacy_name_and_refuses_non_https()

@@ -170,15 +170,19 @@ public class DxfTests
     [Fact]
     public void R12_and_unknown_versions_go_through_the_legacy_reader()
     {
-        const string body = "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 11 5 21 5 0 3DFACE 8 0 0 ENDSEC 0 EOF";
+        const string body = "0 SECTION 2 BLOCKS 0 BLOCK 8 0 2 B 70 0 10 10 20 0 0 LINE 8 0 10 10 20 0 11 20 21 0 0 ENDBLK 0 ENDSEC " +
+            "0 SECTION 2 ENTITIES 0 LINE 8 0 10 0 20 0 11 5 21 5 0 INSERT 8 0 2 B 10 0 20 10 0 3DFACE 8 0 0 ENDSEC 0 EOF";
         var r12 = DxfIO.Load(Ascii("0 SECTION 2 HEADER 9 $ACADVER 1 AC1009 0 ENDSEC " + body));
         Assert.Equal("AutoCad12", r12.Version);
         var unknown = DxfIO.Load(Ascii(body));
         Assert.Equal("unbekannt", unknown.Version);
         foreach (var r in new[] { r12, unknown })
         {
-            var line = Assert.IsType<LineEnt>(Assert.Single(r.Drawing.Entities));
-            Assert.True(line.B.Near(P(5, 5)));
+            Assert.Equal(2, r.Drawing.Entities.Count);
+            Assert.True(Assert.IsType<LineEnt>(r.Drawing.Entities[0]).B.Near(P(5, 5)));
+            // The block's base point (10,0) lands on the insertion point (0,10).
+            var ins = Assert.IsType<LineEnt>(r.Drawing.Entities[1]);
+            Assert.True(ins.A.Near(P(0, 10)) && ins.B.Near(P(10, 10)), $"{ins.A} {ins.B}");
             // The legacy reader's own note, without the netDxf path's examples.
             Assert.Equal(new[] { "1 Element(e) wurden übersprungen." }, r.Notes);
         }
@@ -232,7 +236,7 @@ public class DxfTests
             0 SECTION 2 BLOCKS
             0 BLOCK 8 0 2 B 70 0 10 1 20 1 30 0
             0 LINE 8 0 10 1 20 1 11 3 21 1
-            0 CIRCLE 8 0 10 2 20 2 40 1
+            0 CIRCLE 8 0 62 3 10 2 20 2 40 1
             0 ENDBLK 8 0
             0 ENDSEC
             0 SECTION 2 ENTITIES
@@ -249,6 +253,7 @@ public class DxfTests
             92 1 93 4 72 1 10 0 20 0 11 10 21 0 72 2 10 10 20 5 40 5 50 270 51 90 73 1
             72 1 10 10 20 10 11 0 21 10 72 1 10 0 20 10 11 0 21 0 97 0
             75 0 76 1 98 0
+            0 INSERT 8 0 62 1 2 B 10 0 20 0
             0 ENDSEC 0 EOF
             """));
         Assert.Equal("AutoCad2000", r.Version);
@@ -275,6 +280,8 @@ public class DxfTests
         Assert.Equal(4, loop.Pts.Count);
         Assert.True(loop.Pts[1].Near(P(10, 0)) && loop.Pts[2].Near(P(10, 10)));
         Assert.Equal(1, loop.Bulges[1], 9);
-        Assert.Equal(8, es.Count);
+        // Block content of an insert on layer 0 keeps its own colour; a ByLayer one takes the insert's.
+        Assert.Equal((CadColor.Aci(1), CadColor.Aci(3)), (es[8].Color, es[9].Color));
+        Assert.Equal(10, es.Count);
     }
 }

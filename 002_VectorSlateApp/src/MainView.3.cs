@@ -129,10 +129,13 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
         Canvas.ZoomExtents();
     }
 
+    // The drawing at start is Zeichnung1; each new one takes the next number.
+    private int _newDrawings = 1;
+
     private async Task NewAsync()
     {
         if (!await ConfirmDiscardAsync()) return;
-        int counter = 1;
+        int counter = ++_newDrawings;
         SetDrawing(Drawing.CreateDefault(), $"Zeichnung{counter}.dxf", null);
         ClearRecovery();
         Say("Neue Zeichnung (mm) mit den Layern Kontur, Verdeckt, Mittellinien, Bemaßung, Schraffur, Text und Hilfslinien.");
@@ -268,6 +271,7 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
     {
         // Ends any running command before the drawing is serialized.
         if (_ed.Active is not null) _ed.Cancel();
+        string? cache = null;
         try
         {
             if (!saveAs && _docPath != null)
@@ -285,7 +289,7 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
             {
                 // Provider files cannot be written by path, so the bytes go through a cache file
                 // that the platform copies into the storage file.
-                var tmp = TempFile(".dxf");
+                var tmp = cache = TempFile(".dxf");
                 await File.WriteAllBytesAsync(tmp, Serialize());
                 await Platform.Current.WriteStorageFileAsync(_docStorage, tmp);
                 File.Delete(tmp);
@@ -294,7 +298,7 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
             }
             if (!saveAs && _docWriteBack != null)
             {
-                var tmp = TempFile(".dxf");
+                var tmp = cache = TempFile(".dxf");
                 await File.WriteAllBytesAsync(tmp, Serialize());
                 // When the other app rejects the file (false), execution continues to the Save As
                 // picker below.
@@ -323,7 +327,7 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
             // A cancelled picker returns false, which also makes ConfirmDiscardAsync keep the
             // current drawing.
             if (target is null) return false;
-            var file = TempFile(".dxf");
+            var file = cache = TempFile(".dxf");
             await File.WriteAllBytesAsync(file, Serialize());
             await Platform.Current.WriteStorageFileAsync(target, file);
             File.Delete(file);
@@ -341,6 +345,8 @@ public sealed partial class MainView : Avalonia.Controls.UserControl
         }
         catch (Exception ex)
         {
+            // A cache copy that could not be handed over is removed.
+            if (cache != null) File.Delete(cache);
             await ShowError("Speichern fehlgeschlagen.\n\n" + ex.Message);
             return false;
         }

@@ -191,11 +191,12 @@ public sealed partial class MainView : UserControl
             FileTypeChoices = [new FilePickerFileType(label) { Patterns = ["*." + ext], MimeTypes = [mime] }],
         });
         if (target is null) return;                        // canceled
+        string? tmp = null;
         try
         {
             // Write to the cache first, then hand it over to the picked target.
             byte[] bytes = await Task.Run(make);
-            string tmp = TempFile("." + ext);
+            tmp = TempFile("." + ext);
             await File.WriteAllBytesAsync(tmp, bytes);
             await Platform.Current.WriteStorageFileAsync(target, tmp);
             File.Delete(tmp);
@@ -204,7 +205,12 @@ public sealed partial class MainView : UserControl
             // name is used.
             Say("Exportiert: " + (target.TryGetLocalPath() ?? target.Name));
         }
-        catch (Exception ex) { await ShowError("Export fehlgeschlagen.\n\n" + ex.Message); }
+        catch (Exception ex)
+        {
+            // The cache copy goes when the hand-over fails too.
+            if (tmp != null) File.Delete(tmp);
+            await ShowError("Export fehlgeschlagen.\n\n" + ex.Message);
+        }
     }
 
     /// <summary>Mobile: share a file via the system sheet to other apps.</summary>

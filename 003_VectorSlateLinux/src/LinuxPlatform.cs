@@ -73,7 +73,7 @@ internal sealed class LinuxPlatform : DesktopPlatform
         if (onPath is null) return false;
         try
         {
-            Process.Start(new ProcessStartInfo(onPath, args) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(onPath, args) { UseShellExecute = false })?.Dispose();
             // True only means the process started; its exit code is never checked.
             await Task.Delay(300);
             return true;

@@ -153,6 +153,7 @@ public class CommandTests
     [InlineData("L|0,0|10,0|10,10|S", "LineEnt", 3, "0,0,10,10")]
     [InlineData("PL|0,0|10,0|B|10,10|L|0,10|", "PolyEnt", 1, "0,0,15,10")]
     [InlineData("PL|0,0|10,0|10,10|Z|@0,-10|", "PolyEnt", 1, "0,-10,10,0")]
+    [InlineData("PL|0,0|10,0|B|8,-2|", "PolyEnt", 1, "0,-4,12,0")]
     [InlineData("REC|0,0|20,10", "PolyEnt", 1, "0,0,20,10")]
     [InlineData("REC|A|2|0,0|20,10", "PolyEnt", 1, "0,0,20,10")]
     [InlineData("POL|6|0,0|10,0", "PolyEnt", 1, "-10,-8.66,10,8.66")]
@@ -223,13 +224,16 @@ public class CommandTests
     }
 
     [AvaloniaFact]
-    public void Click_into_a_hatch_fill_picks_it_but_not_inside_its_island_and_X_explodes_it()
+    public void Click_into_a_hatch_fill_picks_it_but_not_inside_its_island_or_beside_an_edge_and_X_explodes_it()
     {
         var (w, v) = Start();
-        Cad.Add(v, Shapes.Rect(new V2(0, 0), new V2(40, 40)));
+        var rect = Cad.Add(v, Shapes.Rect(new V2(0, 0), new V2(40, 40)));
         Cad.Add(v, new CircleEnt(new V2(25, 25), 5));
         Cad.Type(w, v, "H|8,8|");
         var h = Assert.Single(Cad.Doc(v).Entities.OfType<HatchEnt>());
+        Cad.Click(w, v, Ui.Ed(v).PickTolerance / 2, 20);
+        Assert.Same(rect, Assert.Single(Ui.Ed(v).Selection));
+        Cad.Key(w, PhysicalKey.Escape);
         Cad.Click(w, v, 25, 25);
         Assert.Empty(Ui.Ed(v).Selection);
         Cad.Click(w, v, 10, 30);
@@ -255,6 +259,7 @@ public class CommandTests
     [InlineData("line", "SC|0,0|2", 1, "0,0,20,0")]
     [InlineData("line", "SC|0,0|K|2", 2, "0,0,20,0")]
     [InlineData("line", "SC|0,0|B|10|30", 1, "0,0,30,0")]
+    [InlineData("line", "SC|0,0|B|0|10|30", 1, "0,0,30,0")]
     [InlineData("line", "MI|0,5|10,5|J", 1, "0,10,10,10")]
     [InlineData("line", "MI|0,5|10,5|N", 2, "0,0,10,10")]
     [InlineData("line", "MI|0,5|10,5|", 2, "0,0,10,10")]

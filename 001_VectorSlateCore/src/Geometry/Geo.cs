@@ -74,8 +74,8 @@ public static class Geo
         var mid = (a + b) / 2.0;
         var h = r * Math.Cos(Math.Abs(sweep) / 2.0);
         var dir = chord.Perp.Normalized();
-        var sgn = Math.Sign(bulge) * (Math.Abs(sweep) <= Math.PI ? 1 : -1);
-        return (mid + dir * (h * sgn), r);
+        // Past a half turn the cosine makes h negative, which already puts the centre across the chord.
+        return (mid + dir * (h * Math.Sign(bulge)), r);
     }
 
     /// <summary>Circle through three points. Returns false if collinear.</summary>

@@ -707,13 +707,14 @@ public static class DxfIO
     internal static string NormLt(Linetype? lt) =>
         lt is { IsByLayer: false, IsByBlock: false } ? NormalizeLt(lt.Name) : "ByLayer";
 
-    /// <summary>Layer/Farbe/Strich/Stärke aus dem DXF-EntityObject-Kopf (zentral, alle Importwege/Blöcke).</summary>
+    /// <summary>Layer/Farbe/Strich/Stärke aus dem DXF-EntityObject-Kopf (zentral, alle Importwege/Blöcke);
+    /// eigene Farbe, eigener Strich und eigene Stärke des Elements bleiben.</summary>
     internal static void FromDxfHead(Ent e, netDxf.Entities.EntityObject o)
     {
         e.Layer = o.Layer?.Name ?? "0";
-        e.Color = FromAci(o.Color);
-        e.LineType = NormLt(o.Linetype);
-        e.LineWeight = FromLw(o.Lineweight);
+        if (e.Color.IsByLayer) e.Color = FromAci(o.Color);
+        if (e.LineType == "ByLayer") e.LineType = NormLt(o.Linetype);
+        if (e.LineWeight < 0) e.LineWeight = FromLw(o.Lineweight);
     }
 
     /// <summary>Übernimmt die Kopfdaten nur, wenn das Element noch ohne Layer bzw. auf Layer 0 liegt.</summary>
@@ -735,7 +736,8 @@ public static class DxfIO
     {
         foreach (var e in ConvertEntity(o, depth, ref ctx.skipped, ref ctx))
         {
-            // Elements still on layer 0 after conversion take the head of the top-level object.
+            // Elements still on layer 0 after conversion take the head of the top-level object where
+            // they have no colour, line type or weight of their own.
             if (e.Layer == "0" || string.IsNullOrEmpty(e.Layer))
                 FromDxfHead(e, o);
             ctx.d.AddKeepLayer(e);

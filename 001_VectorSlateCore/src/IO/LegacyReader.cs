@@ -201,7 +201,8 @@ internal static class LegacyReader
         {
             if (e[0].Value == "BLOCK")
             {
-                cur = [];
+                // The BLOCK entry leads the list: INSERT takes its base point (10/20).
+                cur = [e];
                 blocks[Str(e, 2)] = cur;
             }
             else if (e[0].Value == "ENDBLK")
@@ -320,7 +321,7 @@ internal static class LegacyReader
                 V2 ins = Pt(10, 20);
                 Affine ia = Affine.Translate(ins).After(Affine.Rotate(V2.Zero, rot)
                     .After(new(Math.Abs(sx) > 1e-12 ? sx : 1, 0, 0, Math.Abs(sy) > 1e-12 ? sy : (Math.Abs(sx) > 1e-12 ? sx : 1), 0, 0)));
-                Affine child = m.After(ia);
+                Affine child = m.After(ia).After(Affine.Translate(-new V2(Num(bdef[0], 10), Num(bdef[0], 20))));
                 int n = 0;
                 foreach (List<Pair> be in bdef)
                 {
@@ -343,6 +344,7 @@ internal static class LegacyReader
                 return n;
             }
             case "ENDSEC":
+            case "BLOCK":
             case "ATTRIB":
             case "ATTDEF":
             case "SECTION":

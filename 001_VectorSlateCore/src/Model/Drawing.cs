@@ -70,7 +70,7 @@ public sealed class Drawing
 
     public Layer GetLayer(string name)
     {
-        var l = FindLayer(name);
+        var l = FindLayer(string.IsNullOrWhiteSpace(name) ? "0" : name);
         if (l != null) return l;
         // A missing layer is created and appended; a blank name becomes "0".
         l = new Layer { Name = string.IsNullOrWhiteSpace(name) ? "0" : name };

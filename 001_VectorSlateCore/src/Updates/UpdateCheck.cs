@@ -71,11 +71,14 @@ public static class UpdateCheck
         int cmp = CompareVersions(latestVersion, localVersion);
         bool newer = cmp > 0;
         // Prefix matching lets a short and a full hash name the same build. For example, "632b4ed"
-        // and "632b4ed91c" are not a new build. Both commits must be present.
+        // and "632b4ed91c" are not a new build. The part after '.' must match as well, so
+        // "632b4ed.2" against "632b4ed" is one. Both commits must be present.
+        string latestSource = SourceCommit(latestCommit), localSource = SourceCommit(localCommit);
         bool sameVersionNewBuild = cmp == 0 && localCommit.Length > 0
             && latestCommit.Length > 0
-            && !latestCommit.StartsWith(localCommit, StringComparison.OrdinalIgnoreCase)
-            && !localCommit.StartsWith(latestCommit, StringComparison.OrdinalIgnoreCase);
+            && (!latestSource.StartsWith(localSource, StringComparison.OrdinalIgnoreCase)
+                && !localSource.StartsWith(latestSource, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(latestCommit[latestSource.Length..], localCommit[localSource.Length..], StringComparison.OrdinalIgnoreCase));
         if (!newer && !sameVersionNewBuild) return null;
 
         // A missing or non-integer size becomes 0.

@@ -123,9 +123,17 @@ public sealed class AvaloniaPainter : IPainter
                 ctx.BeginFigure(new Avalonia.Point(loop[0].Start.X, loop[0].Start.Y), true);
                 foreach (var pr in loop)
                 {
-                    // Full circles, and arcs shorter than 0.5 units, are drawn as a straight edge
-                    // to their end point.
-                    if (pr is ArcP ca && !ca.IsFull && ca.R * Math.Abs(ca.Sweep) >= 0.5)
+                    // Arcs shorter than 0.5 units are drawn as a straight edge to their end point;
+                    // a full circle goes through the point at half its sweep.
+                    if (pr is ArcP fc && fc.IsFull)
+                    {
+                        var m = fc.PointAt(0.5);
+                        ctx.ArcTo(new Avalonia.Point(m.X, m.Y), new Size(fc.R, fc.R), 0, false,
+                            fc.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
+                        ctx.ArcTo(new Avalonia.Point(fc.End.X, fc.End.Y), new Size(fc.R, fc.R), 0, false,
+                            fc.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
+                    }
+                    else if (pr is ArcP ca && ca.R * Math.Abs(ca.Sweep) >= 0.5)
                         ctx.ArcTo(new Avalonia.Point(ca.End.X, ca.End.Y), new Size(ca.R, ca.R), 0,
                             Math.Abs(ca.Sweep) > Math.PI,
                             ca.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);

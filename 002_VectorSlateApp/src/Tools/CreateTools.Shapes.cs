@@ -98,6 +98,8 @@ public sealed class ArcTool : Tool {
         }
     }
     public override void OnPoint(V2 p){
+        // In centre mode a start point on the centre gives no radius and is asked again.
+        if(_center && _pts.Count==1 && p.Near(_pts[0],Geo.Eps)){ Ed.Say("Der Startpunkt darf nicht auf dem Mittelpunkt liegen.",true); return; }
         if(_pts.Count<2){ _pts.Add(p); Base=p;
             if(_center) Ask(_pts.Count==1?"Startpunkt angeben":"Endpunkt angeben (gegen den Uhrzeigersinn)",InputKind.Point);
             else Ask(_pts.Count==1?"Zweiten Punkt des Bogens angeben":"Endpunkt des Bogens angeben",InputKind.Point);

@@ -233,9 +233,9 @@ namespace VectorSlate.App.Tools
                 try { b = e.Bounds(); } catch { continue; }
                 if (!b.Inflate(t).Intersects(probe) && !(e is HatchEnt && b.Contains(p))) continue;
                 var d = e.Distance(p);
-                // Inside a hatch counts as 0.99·t. With t = 1, a line at 0.5 beats the hatch in
-                // either order, so edges win over fills.
-                if (e is HatchEnt) d = d <= 0 ? t * 0.99 : d;
+                // Inside a hatch counts as 0.99 of the pick tolerance, however far t has shrunk. With
+                // a tolerance of 1, a line at 0.5 beats the hatch in either order, so edges win over fills.
+                if (e is HatchEnt) d = d <= 0 ? (tol ?? PickTolerance) * 0.99 : d;
                 // t shrinks to the best distance, so the nearest object wins. On a tie, the later
                 // one in the list wins.
                 if (d <= t) { t = d; best = e; }

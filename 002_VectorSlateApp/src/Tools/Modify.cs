@@ -197,7 +197,12 @@ public sealed class ScaleTool : SelectionTool
         // 4 then 10 gives factor 2.5.
         if (Expect == InputKind.Number)
         {
-            if (_refLen is null) { _refLen = v; Ask("Neue Länge angeben", InputKind.Number); }
+            if (_refLen is null)
+            {
+                // A zero or negative reference length is rejected like a factor, and asked again.
+                if (v <= 1e-12) { Ed.Say("Die Bezugslänge muss größer als 0 sein.", true); return; }
+                _refLen = v; Ask("Neue Länge angeben", InputKind.Number);
+            }
             else Scale(v / _refLen.Value);
             return;
         }
