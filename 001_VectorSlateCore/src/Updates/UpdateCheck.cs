@@ -91,11 +91,10 @@ public static class UpdateCheck
         // The length guard makes latestCommit[..7] in the labels below always in range.
         if (cmp == 0 && latestCommit.Length >= 7)
         {
-            string latestId = SourceCommit(latestCommit);
             // The same source commit means only the part after '.' differs. For example,
             // "632b4ed.2" against local "632b4ed" gets the extra note.
-            bool sameSource = latestId is { Length: >= 7 }
-                && string.Equals(latestId, SourceCommit(localCommit),
+            bool sameSource = latestSource is { Length: >= 7 }
+                && string.Equals(latestSource, localSource,
                     StringComparison.OrdinalIgnoreCase);
             label = sameSource
                 ? $"{latestVersion} ({latestCommit[..7]}, neue Icons)"

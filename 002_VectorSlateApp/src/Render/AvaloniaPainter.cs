@@ -53,6 +53,18 @@ public sealed class AvaloniaPainter : IPainter
         return p;
     }
 
+    static void FullCircle(StreamGeometryContext ctx, ArcP ca)
+    {
+        // 整圆：分两段半圆 start→mid→end.
+        var m = ca.PointAt(0.5);
+        // An endpoint arc that ends where it starts draws nothing, so a full circle
+        // goes through the point at half the sweep.
+        ctx.ArcTo(new Avalonia.Point(m.X, m.Y), new Size(ca.R, ca.R), 0, false,
+            ca.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
+        ctx.ArcTo(new Avalonia.Point(ca.End.X, ca.End.Y), new Size(ca.R, ca.R), 0, false,
+            ca.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
+    }
+
     public static StreamGeometry Geometry(IReadOnlyList<Prim> path, bool closed)
     {
         var g = new StreamGeometry();
@@ -73,17 +85,7 @@ public sealed class AvaloniaPainter : IPainter
             }
             if (pr is ArcP ca)
             {
-                if (ca.IsFull)
-                {
-                    // 整圆：分两段半圆 start→mid→end.
-                    var m = ca.PointAt(0.5);
-                    // An endpoint arc that ends where it starts draws nothing, so a full circle
-                    // goes through the point at half the sweep.
-                    ctx.ArcTo(new Avalonia.Point(m.X, m.Y), new Size(ca.R, ca.R), 0, false,
-                        ca.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
-                    ctx.ArcTo(new Avalonia.Point(ca.End.X, ca.End.Y), new Size(ca.R, ca.R), 0, false,
-                        ca.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
-                }
+                if (ca.IsFull) FullCircle(ctx, ca);
                 else if (ca.R * Math.Abs(ca.Sweep) < 0.5 || ca.R > 1e6)
                 {
                     // 几近直线：直画比 ArcTo 数值精度更稳
@@ -125,14 +127,7 @@ public sealed class AvaloniaPainter : IPainter
                 {
                     // Arcs shorter than 0.5 units are drawn as a straight edge to their end point;
                     // a full circle goes through the point at half its sweep.
-                    if (pr is ArcP fc && fc.IsFull)
-                    {
-                        var m = fc.PointAt(0.5);
-                        ctx.ArcTo(new Avalonia.Point(m.X, m.Y), new Size(fc.R, fc.R), 0, false,
-                            fc.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
-                        ctx.ArcTo(new Avalonia.Point(fc.End.X, fc.End.Y), new Size(fc.R, fc.R), 0, false,
-                            fc.Sweep > 0 ? SweepDirection.Clockwise : SweepDirection.CounterClockwise);
-                    }
+                    if (pr is ArcP fc && fc.IsFull) FullCircle(ctx, fc);
                     else if (pr is ArcP ca && ca.R * Math.Abs(ca.Sweep) >= 0.5)
                         ctx.ArcTo(new Avalonia.Point(ca.End.X, ca.End.Y), new Size(ca.R, ca.R), 0,
                             Math.Abs(ca.Sweep) > Math.PI,
